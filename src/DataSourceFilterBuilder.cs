@@ -127,7 +127,7 @@ public static class DataSourceFilterBuilder
         }
 
         // eq / neq without a value compare against null.
-        if (node.ValueKind is DataSourceFilterValueKind.Null or DataSourceFilterValueKind.Date
+        if (node.ValueKind is DataSourceFilterValueKind.Null or DataSourceFilterValueKind.Undefined
             && op is DataSourceFilterOperator.Eq or DataSourceFilterOperator.Neq)
         {
             error = null;
@@ -135,7 +135,7 @@ public static class DataSourceFilterBuilder
         }
 
         // A condition without a value fails here for any other operator, such as lt or contains.
-        if (node.ValueKind is DataSourceFilterValueKind.Null or DataSourceFilterValueKind.Date)
+        if (node.ValueKind is DataSourceFilterValueKind.Null or DataSourceFilterValueKind.Undefined)
         {
             error = $"The operator '{op}' needs a value for {field.Name}.";
             return null;
@@ -154,7 +154,7 @@ public static class DataSourceFilterBuilder
     {
         // A string field accepts only a string value; a value of any other kind is refused, not
         // converted.
-        if (node.ValueKind != DataSourceFilterValueKind.String)
+        if (node.ValueKind != DataSourceFilterValueKind.Quoted)
         {
             error = $"{field.Name} must be compared with a quoted string.";
             return null;

@@ -178,7 +178,7 @@ namespace Talrenia.AspNetCore.DataSource
 					// two specs mean two round-trips.
 					foreach (var spec in specs)
 					{
-						var value = await ScalarAsync(executor, filtered, DataSourceAggregation.Scalar(spec, linqToObjects), cancellationToken)
+						var value = await ScalarAsync(executor, filtered, DataSourceAggregation.Scalar<T>(spec, linqToObjects), cancellationToken)
 							.ConfigureAwait(false);
 						page.Aggregates.Add(Result(spec, value));
 					}
@@ -529,7 +529,7 @@ namespace Talrenia.AspNetCore.DataSource
 
 			var groupingType = typeof(IGrouping<,>).MakeGenericType(key.Type, typeof(T));
 			var grouping = Expression.Parameter(groupingType, "g");
-			var (aggregateExpression, countExpression) = DataSourceAggregation.Partial(spec, grouping, linqToObjects);
+			var (aggregateExpression, countExpression) = DataSourceAggregation.Partial<T>(spec, grouping, linqToObjects);
 
 			// The result type is closed over the aggregate expression's own type, which depends on
 			// the spec.
