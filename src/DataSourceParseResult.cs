@@ -80,6 +80,11 @@ public class DataSourceParseResult<T>
     internal bool GroupPaging { get; set; }
 
     /// <summary>
+    /// The client's includeSubGroupCount flag: groups that have subgroups carry their count.
+    /// </summary>
+    internal bool IncludeSubGroupCount { get; set; }
+
+    /// <summary>
     /// The internal list views expose the same backing lists as the read-only properties, so the
     /// parser's changes show through them.
     /// </summary>

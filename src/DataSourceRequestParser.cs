@@ -60,6 +60,7 @@ public static class DataSourceRequestParser
         ResolveGroups(request?.Group, map, options, result);
         ResolveAggregates(request?.Aggregate, map, options, result);
         result.GroupPaging = request?.GroupPaging == true;
+        result.IncludeSubGroupCount = request?.IncludeSubGroupCount == true;
         (result.Skip, result.Take) = ResolvePaging(request, options);
 
         return result;

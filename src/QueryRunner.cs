@@ -72,6 +72,11 @@ namespace Talrenia.AspNetCore.DataSource
 		/// </summary>
 		public int ItemCount { get; set; }
 
+		/// <summary>
+		/// The number of subgroups, set only when the request asks for it; leaves stay 0.
+		/// </summary>
+		public int SubgroupCount { get; set; }
+
 		public IDictionary<string, DataSourceGroupAggregates> Aggregates { get; set; } =
 			new Dictionary<string, DataSourceGroupAggregates>();
 
@@ -92,6 +97,7 @@ namespace Talrenia.AspNetCore.DataSource
 				Key = Key,
 				HasSubgroups = HasSubgroups,
 				ItemCount = ItemCount,
+				SubgroupCount = SubgroupCount,
 				Aggregates = Aggregates,
 				Rows = RowIndexes?.Select(i => rows[i]).ToList(),
 				Subgroups = Subgroups?.Select(g => g.ToGroup(rows)).ToList()
@@ -219,7 +225,7 @@ namespace Talrenia.AspNetCore.DataSource
 
 			// Group receives the indexes 0 to n-1 so nodes can refer back to Rows. The empty path
 			// starts the recursion at the top level.
-			page.Groups = Group(keys, Enumerable.Range(0, page.Rows.Count).ToList(), levels, specs, lookup, 0, Array.Empty<object>());
+			page.Groups = Group(keys, Enumerable.Range(0, page.Rows.Count).ToList(), levels, specs, lookup, 0, Array.Empty<object>(), parsed.IncludeSubGroupCount);
 			return page;
 		}
 
@@ -322,21 +328,7 @@ namespace Talrenia.AspNetCore.DataSource
 			var countType = typeof(DataSourceGroupCount<>).MakeGenericType(keyBody.Type);
 			// Each group becomes a Key with Count = g.Count(), so ItemCount covers the whole group
 			// and not just a page of rows.
-			var countSelect = Expression.Call(
-				typeof(Queryable),
-				nameof(Queryable.Select),
-				new [] { groupingType, countType },
-				groupBy,
-				Expression.Quote(Expression.Lambda(
-					Expression.MemberInit(
-						Expression.New(countType),
-						Expression.Bind(countType.GetProperty("Key")!, Expression.Property(grouping, "Key")),
-						Expression.Bind(countType.GetProperty("Count")!, Expression.Call(
-							typeof(Enumerable),
-							nameof(Enumerable.Count),
-							new [] { typeof(T) },
-							grouping))),
-					grouping)));
+			var countSelect = CountPerGroup(groupBy, keyBody.Type, typeof(T));
 
 			var counted = Expression.Parameter(countType, "c");
 			// Groups are ordered by key alone, in the direction of the first group descriptor. The
@@ -375,6 +367,17 @@ namespace Talrenia.AspNetCore.DataSource
 			var groupKeys = await ListAsync(executor, filtered.Provider.CreateQuery(ordered), cancellationToken).ConfigureAwait(false);
 
 			var hasSubgroups = levels.Count > 1;
+			// The subgroups are not fetched here, so their counts come from one more grouped query
+			// over the whole filtered set, keyed like the aggregate lookup's one-part paths.
+			var subgroupCounts = new Dictionary<DataSourceAggregation.KeyPath, int>();
+			if (parsed.IncludeSubGroupCount && hasSubgroups)
+			{
+				foreach (var row in await ListAsync(executor, SubgroupCountQuery(filtered, levels, linqToObjects), cancellationToken).ConfigureAwait(false))
+				{
+					subgroupCounts[new ([countType.GetProperty("Key")!.GetValue(row)], 1)] = (int) countType.GetProperty("Count")!.GetValue(row)!;
+				}
+			}
+
 			foreach (var group in groupKeys)
 			{
 				var key = countType.GetProperty("Key")!.GetValue(group);
@@ -386,6 +389,7 @@ namespace Talrenia.AspNetCore.DataSource
 					Key = key,
 					HasSubgroups = hasSubgroups,
 					ItemCount = (int) countType.GetProperty("Count")!.GetValue(group)!,
+					SubgroupCount = subgroupCounts.GetValueOrDefault(new ([key], 1)),
 					Aggregates = Aggregates(specs, lookup, new [] { key }),
 					RowIndexes = hasSubgroups ? null : new List<int>(),
 					Subgroups = hasSubgroups ? new List<DataSourceGroupNode>() : null
@@ -401,7 +405,8 @@ namespace Talrenia.AspNetCore.DataSource
 			List<DataSourceAggregateSpec> specs,
 			DataSourceGroupAggregateLookup? lookup,
 			int level,
-			object[] path)
+			object[] path,
+			bool countSubgroups)
 		{
 			// Buckets the given rows by this level's key. order records first appearance, so
 			// groups follow the page's sort order.
@@ -432,15 +437,17 @@ namespace Talrenia.AspNetCore.DataSource
 				var path2 = path.Append(key!).ToArray();
 				// A leaf keeps its index bucket. An inner node recurses with that bucket at the
 				// next level, so each row ends up in exactly one leaf.
+				var subgroups = hasSubgroups ? Group(keys, rows, levels, specs, lookup, level + 1, path2, countSubgroups) : null;
 				nodes.Add(new DataSourceGroupNode
 				{
 					Member = field.Name,
 					Key = key,
 					HasSubgroups = hasSubgroups,
 					ItemCount = rows.Count,
+					SubgroupCount = countSubgroups ? subgroups?.Count ?? 0 : 0,
 					Aggregates = Aggregates(specs, lookup, path2),
 					RowIndexes = hasSubgroups ? null : rows,
-					Subgroups = hasSubgroups ? Group(keys, rows, levels, specs, lookup, level + 1, path2) : null
+					Subgroups = subgroups
 				});
 			}
 
@@ -548,6 +555,60 @@ namespace Talrenia.AspNetCore.DataSource
 					grouping)));
 
 			return filtered.Provider.CreateQuery(select);
+		}
+
+		/// <summary>
+		/// Builds filtered.Select(x =&gt; key of the first two levels).Distinct().GroupBy(k =&gt; k.K1)
+		/// .Select(g =&gt; new { Key, Count }): each top-level key with its number of distinct
+		/// second-level keys, a null key counted like any other.
+		/// </summary>
+		internal static IQueryable SubgroupCountQuery<T>(IQueryable<T> filtered, IReadOnlyList<DataSourceField> levels, bool linqToObjects)
+		{
+			var param = Expression.Parameter(typeof(T), "x");
+			var key = DataSourceGroupKeys.New(levels.Take(2).Select(f => f.Body(param, linqToObjects)).ToList());
+			var distinct = Expression.Call(
+				typeof(Queryable),
+				nameof(Queryable.Distinct),
+				new [] { key.Type },
+				Expression.Call(typeof(Queryable), nameof(Queryable.Select), new [] { typeof(T), key.Type },
+					filtered.Expression, Expression.Quote(Expression.Lambda(key, param))));
+
+			var pair = Expression.Parameter(key.Type, "k");
+			var top = Expression.Property(pair, "K1");
+			var groupBy = Expression.Call(
+				typeof(Queryable),
+				nameof(Queryable.GroupBy),
+				new [] { key.Type, top.Type },
+				distinct,
+				Expression.Quote(Expression.Lambda(top, pair)));
+
+			return filtered.Provider.CreateQuery(CountPerGroup(groupBy, top.Type, key.Type));
+		}
+
+		/// <summary>
+		/// Selects each group of a GroupBy call as a DataSourceGroupCount holding its key and its
+		/// number of elements.
+		/// </summary>
+		private static MethodCallExpression CountPerGroup(Expression groupBy, Type keyType, Type elementType)
+		{
+			var groupingType = typeof(IGrouping<,>).MakeGenericType(keyType, elementType);
+			var grouping = Expression.Parameter(groupingType, "g");
+			var countType = typeof(DataSourceGroupCount<>).MakeGenericType(keyType);
+			return Expression.Call(
+				typeof(Queryable),
+				nameof(Queryable.Select),
+				new [] { groupingType, countType },
+				groupBy,
+				Expression.Quote(Expression.Lambda(
+					Expression.MemberInit(
+						Expression.New(countType),
+						Expression.Bind(countType.GetProperty("Key")!, Expression.Property(grouping, "Key")),
+						Expression.Bind(countType.GetProperty("Count")!, Expression.Call(
+							typeof(Enumerable),
+							nameof(Enumerable.Count),
+							new [] { elementType },
+							grouping))),
+					grouping)));
 		}
 
 		/// <summary>

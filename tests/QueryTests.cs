@@ -120,6 +120,45 @@ public class QueryTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
+    public async Task Grouped_rows_report_their_subgroup_count(bool sqlite)
+    {
+        using var data = new TestData(sqlite);
+
+        var result = await Run(data, new() { Group = "Category-desc~Supplier.Name-asc", IncludeSubGroupCount = true, PageSize = 4 });
+
+        Assert.Equal([("Veg", 2), ("Fruit", 1)], result.Groups!.Select(g => (g.Key, g.SubgroupCount)));
+        Assert.All(result.Groups!.SelectMany(g => g.Subgroups!), s => Assert.Equal(0, s.SubgroupCount));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Paged_groups_report_their_subgroup_count(bool sqlite)
+    {
+        using var data = new TestData(sqlite);
+
+        var result = await Run(data, new() { Group = "Category-desc~Supplier.Name-asc", IncludeSubGroupCount = true, GroupPaging = true, PageSize = 2 });
+
+        // Veg's suppliers are Acme and none; the count covers the whole filtered set, not a page.
+        Assert.Equal([("Veg", 2), ("Fruit", 1)], result.Groups!.Select(g => (g.Key, g.SubgroupCount)));
+        Assert.Equal([(null, 1)], (await Run(data, new() { Group = "Category-desc~Status-asc", IncludeSubGroupCount = true, GroupPaging = true, Skip = 2 }))
+            .Groups!.Select(g => (g.Key, g.SubgroupCount)));
+    }
+
+    [Fact]
+    public async Task Subgroup_counts_stay_zero_unless_asked()
+    {
+        using var data = new TestData(sqlite: false);
+
+        var rows = await Run(data, new() { Group = "Category-desc~Status-asc" });
+        var paged = await Run(data, new() { Group = "Category-desc~Status-asc", GroupPaging = true });
+
+        Assert.All(rows.Groups!.Concat(paged.Groups!), g => Assert.Equal(0, g.SubgroupCount));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
     public async Task A_request_runs_through_every_overload(bool sqlite)
     {
         using var data = new TestData(sqlite);
