@@ -11,7 +11,7 @@ using Talrenia.AspNetCore.DataSource.Example;
 var builder = WebApplication.CreateBuilder(args);
 
 // A shared-cache in-memory database lives while one connection to it is open, so the app holds
-// one for its whole life and leaves nothing on disk.
+// one for its whole life and leaves nothing on disk; the name is new for each app in a process.
 var database = new SqliteConnection($"Data Source=products-{Guid.NewGuid():N};Mode=Memory;Cache=Shared");
 database.Open();
 builder.Services.AddSingleton(database);

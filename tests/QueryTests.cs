@@ -58,18 +58,11 @@ public class QueryTests
         Assert.Single(result.Data);
         Assert.Equal(["Sum_Price", "Min_Price", "Max_Price", "Average_Price", "Count_Stock", "Average_Stock", "Max_Name"],
             result.AggregateResults.Select(a => a.FunctionName));
-        Assert.Equal([5.8, 0.8, 3.0, 5.8 / 3, 3, 35.0 / 3],
-            result.AggregateResults.Take(6).Select(a => Math.Round(Convert.ToDouble(a.Value), 6)), new RoundedComparer());
+        Assert.Equal(new[] { 5.8, 0.8, 3.0, 5.8 / 3, 3, 35.0 / 3 }.Select(v => Math.Round(v, 6)),
+            result.AggregateResults.Take(6).Select(a => Math.Round(Convert.ToDouble(a.Value), 6)));
         Assert.Equal("Endive", result.AggregateResults[6].Value);
 
         Assert.Empty((await Run(data, new() { Filter = "Price~gt~100", Aggregate = "Price-sum" })).AggregateResults);
-    }
-
-    private sealed class RoundedComparer : IEqualityComparer<double>
-    {
-        public bool Equals(double x, double y) => Math.Round(x, 6) == Math.Round(y, 6);
-
-        public int GetHashCode(double value) => Math.Round(value, 6).GetHashCode();
     }
 
     [Theory]
