@@ -434,10 +434,10 @@ namespace Talrenia.AspNetCore.DataSource
 				var rows = members[entry];
 				// The path gains this key, with null kept as null, and identifies the node in the
 				// aggregate lookup at every depth.
-				var path2 = path.Append(key!).ToArray();
+				var nodePath = path.Append(key!).ToArray();
 				// A leaf keeps its index bucket. An inner node recurses with that bucket at the
 				// next level, so each row ends up in exactly one leaf.
-				var subgroups = hasSubgroups ? Group(keys, rows, levels, specs, lookup, level + 1, path2, countSubgroups) : null;
+				var subgroups = hasSubgroups ? Group(keys, rows, levels, specs, lookup, level + 1, nodePath, countSubgroups) : null;
 				nodes.Add(new DataSourceGroupNode
 				{
 					Member = field.Name,
@@ -445,7 +445,7 @@ namespace Talrenia.AspNetCore.DataSource
 					HasSubgroups = hasSubgroups,
 					ItemCount = rows.Count,
 					SubgroupCount = countSubgroups ? subgroups?.Count ?? 0 : 0,
-					Aggregates = Aggregates(specs, lookup, path2),
+					Aggregates = Aggregates(specs, lookup, nodePath),
 					RowIndexes = hasSubgroups ? null : rows,
 					Subgroups = subgroups
 				});
