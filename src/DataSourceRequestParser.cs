@@ -322,7 +322,7 @@ public static class DataSourceRequestParser
 
         // The level limit is clamped to 0 through 8, so an option of 20 still allows only 8
         // levels, and 0 rejects every group.
-        int maxDepth = Math.Clamp(options.MaxGroupDepth, 0, 8);
+        int maxDepth = Math.Clamp(options.MaxGroupDepth, 0, DataSourceGroupKeys.MaxLevels);
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         for (int i = 0; i < descriptors.Count; i++)
