@@ -3,6 +3,7 @@
  * response-type filters, so API description reports a 200 body of DataSourceResult over the given
  * row type and a 400 problem-details body.
  */
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 
@@ -39,9 +40,9 @@ public sealed class ProducesDataSourceAttribute : Attribute, IActionModelConvent
         ArgumentNullException.ThrowIfNull(action);
 
         // API description reads response metadata from the action's filters.
-        action.Filters.Add(new ProducesResponseTypeAttribute(typeof(DataSourceResult<>).MakeGenericType(RowType), 200));
+        action.Filters.Add(new ProducesResponseTypeAttribute(typeof(DataSourceResult<>).MakeGenericType(RowType), StatusCodes.Status200OK));
         // The 400 entry names the same application/problem+json content type that
         // DataSourceProblemActionResult writes.
-        action.Filters.Add(new ProducesResponseTypeAttribute(typeof(ValidationProblemDetails), 400, "application/problem+json"));
+        action.Filters.Add(new ProducesResponseTypeAttribute(typeof(ValidationProblemDetails), StatusCodes.Status400BadRequest, "application/problem+json"));
     }
 }
